@@ -1070,7 +1070,25 @@ namespace ObroVik.Deployment
             {
                 return false;
             }
-            return Marshal.IsTypeVisibleFromCom(type);
+            try
+            {
+                return Marshal.IsTypeVisibleFromCom(type);
+            }
+            catch (NotImplementedException)
+            {
+                // Mono has no COM interop: the visibility rules are applied here. A type is
+                // visible when it and every type that nests it are public and ComVisible(false)
+                // is set neither on it nor, failing that, on its assembly.
+                for (Type t = type; t != null; t = t.DeclaringType)
+                {
+                    if (!(t.IsPublic || t.IsNestedPublic))
+                        return false;
+                }
+                object[] attributes = type.GetCustomAttributes(typeof(ComVisibleAttribute), false);
+                if (attributes.Length == 0)
+                    attributes = type.Assembly.GetCustomAttributes(typeof(ComVisibleAttribute), false);
+                return attributes.Length == 0 || ((ComVisibleAttribute)attributes[0]).Value;
+            }
         }
 
         /// <summary>

@@ -1,0 +1,49 @@
+using System;
+using System.CodeDom.Compiler;
+using System.IO;
+using System.Linq;
+using Microsoft.CSharp;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace ObroVik.Tests
+{
+	/// <summary>
+	/// A temporary folder; its name is lower case because the deployment program lowercases the
+	/// manifest path it is given.
+	/// </summary>
+	public sealed class TempFolder : IDisposable
+	{
+		public readonly string Path = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "obrovik-" + Guid.NewGuid().ToString("N"));
+
+		public TempFolder()
+		{
+			Directory.CreateDirectory(Path);
+		}
+
+		public string File(string name)
+		{
+			return System.IO.Path.Combine(Path, name);
+		}
+
+		public void Dispose()
+		{
+			try { Directory.Delete(Path, true); } catch { }
+		}
+	}
+
+	internal static class Compiler
+	{
+		/// <summary>
+		/// Compiles C# source into a library and returns its path.
+		/// </summary>
+		public static string Library(string path, string source, params string[] references)
+		{
+			CompilerParameters parameters = new CompilerParameters(new[] { "System.dll", "System.Windows.Forms.dll" }.Concat(references).ToArray(), path);
+			CompilerResults results = new CSharpCodeProvider().CompileAssemblyFromSource(parameters, source);
+			Assert.False(results.Errors.HasErrors, string.Join("\n", results.Errors.Cast<CompilerError>().Select(e => e.ToString())));
+			return path;
+		}
+	}
+}
