@@ -11,6 +11,13 @@ using System.Collections;
 using System.Windows.Forms;
 using System.Reflection;
 using System.Globalization;
+using Microsoft.VisualStudio.Shell.Interop;
+using OLECMD = Microsoft.VisualStudio.OLE.Interop.OLECMD;
+using OLECMDF = Microsoft.VisualStudio.OLE.Interop.OLECMDF;
+using OleConstants = Microsoft.VisualStudio.OLE.Interop.Constants;
+using IOleServiceProvider = Microsoft.VisualStudio.OLE.Interop.IServiceProvider;
+using ServiceProvider = Microsoft.VisualStudio.Shell.ServiceProvider;
+using VSConstants = Microsoft.VisualStudio.VSConstants;
 
 namespace ObroVik.Prism.VSTO.Wizard
 {
@@ -108,7 +115,7 @@ namespace ObroVik.Prism.VSTO.Wizard
 		{
 			get
 			{
-				return new IntPtr(this.application.MainWindow.HWnd);
+				return this.application.MainWindow.HWnd;
 			}
 		}
 		/// <summary>
@@ -246,7 +253,7 @@ namespace ObroVik.Prism.VSTO.Wizard
 							{
 								ControlsCleaner.Execute(primaryOutput, OBDELIXMode.Clean, project.Kind,
 									project.DTE.Solution.SolutionBuild.ActiveConfiguration.Name, System.IO.Path.GetDirectoryName(project.FullName),
-									this.application.MainWindow.HWnd, this.GetOfficeVersion(project) == 11);
+									this.application.MainWindow.HWnd.ToInt32(), this.GetOfficeVersion(project) == 11);
 							}
 						}
 						break;
@@ -646,7 +653,7 @@ namespace ObroVik.Prism.VSTO.Wizard
 								throw new Exception("Unsupported project type.");
 						}
 						ControlsCleaner.Execute(this.primaryOutput, this.mode, this.currentProjectKind, this.currentConfigurationName,
-							this.currentProjectFolder, this.application.MainWindow.HWnd, this.GetOfficeVersion(project) == 11);
+							this.currentProjectFolder, this.application.MainWindow.HWnd.ToInt32(), this.GetOfficeVersion(project) == 11);
 					}
 				}
 			}

@@ -16,6 +16,8 @@ using System.Security.Cryptography;
 using System.Runtime.InteropServices;
 using System.Reflection;
 using System.Resources;
+using dpplg80;
+using TargetApplications = ObroVik.OBDELIXOfficeHostApp;
 
 namespace ObroVik.Prism.VSTO.Wizard 
 {

@@ -2,6 +2,7 @@ using System;
 using System.Windows.Forms;
 
 using EnvDTE;
+using TargetApplications = ObroVik.OBDELIXOfficeHostApp;
 
 namespace ObroVik.Prism.VSTO.Wizard
 {

@@ -17,10 +17,10 @@ namespace ObroVik.Prism.VSTO.Wizard {
 	{
 		#region Certificate
 		private void CreateSNKFile(string snPath, string projectLocation, string projectName) {
-			Process proc = null;
+			System.Diagnostics.Process proc = null;
 			try
 			{
-				proc = new Process();
+				proc = new System.Diagnostics.Process();
 				proc.StartInfo.FileName = snPath;
 				proc.StartInfo.Arguments = "-k \"" + Path.Combine(projectLocation, projectName + ".snk") + "\"";
 				// With shell execute, output cannot be redirected. The hidden window style still

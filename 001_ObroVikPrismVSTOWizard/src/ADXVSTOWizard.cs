@@ -36,11 +36,11 @@ namespace ObroVik.Prism.VSTO.Wizard
 		#endregion
 
 		#region IDTWizard Members
-		public void Execute(object Application, int hwndOwner, ref object[] contextParams, ref object[] customParams, ref wizardResult retval)
+		public void Execute(object Application, IntPtr hwndOwner, ref object[] contextParams, ref object[] customParams, ref wizardResult retval)
 		{
 			application   = (DTE)Application;
 			activeContext = contextParams;
-			owner         = hwndOwner;
+			owner         = hwndOwner.ToInt32();
 			
 			string wizardType = (string)contextParams[0];
 
@@ -269,7 +269,7 @@ namespace ObroVik.Prism.VSTO.Wizard
 
 		public IntPtr Handle
 		{
-			get { return new IntPtr(((_DTE)application).MainWindow.HWnd); }
+			get { return ((_DTE)application).MainWindow.HWnd; }
 		}
 
 		#endregion

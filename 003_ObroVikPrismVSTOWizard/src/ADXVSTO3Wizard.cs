@@ -14,6 +14,8 @@ using Microsoft.VisualStudio.TemplateWizard;
 using EnvDTE;
 using System.Reflection;
 using System.Globalization;
+using dpplg80;
+using TargetApplications = ObroVik.OBDELIXOfficeHostApp;
 
 namespace ObroVik.Prism.VSTO.Wizard
 {
@@ -43,7 +45,7 @@ namespace ObroVik.Prism.VSTO.Wizard
         {
             get
             {
-                return new IntPtr(this.application.MainWindow.HWnd);
+                return this.application.MainWindow.HWnd;
             }
         }
         #endregion
@@ -1561,10 +1563,10 @@ namespace ObroVik.Prism.VSTO.Wizard
         /// </summary>
         private void CreateSNKFile(string snPath, string projectLocation, string projectName)
         {
-            Process process = null;
+            System.Diagnostics.Process process = null;
             try
             {
-                process = new Process();
+                process = new System.Diagnostics.Process();
                 process.StartInfo.FileName = snPath;
                 process.StartInfo.Arguments = "-k \"" + Path.Combine(projectLocation, projectName + ".snk") + "\"";
                 process.StartInfo.UseShellExecute = true;
