@@ -276,7 +276,7 @@ namespace ObroVik.Prism.VSTO.Wizard
 
 			try
 			{
-				Type type = Type.GetTypeFromProgID("ADXVSTOUtils_DelphiPrism.TemplateGenerator");
+				Type type = NativeMethods.GetTypeFromProgID("ADXVSTOUtils_DelphiPrism.TemplateGenerator");
 				if (type == null)
 					throw new Exception("Class TemplateGenerator is not registered.");
 
@@ -842,7 +842,7 @@ namespace ObroVik.Prism.VSTO.Wizard
 				{
 					// The COM object is released here only on the path that writes nothing. The
 					// success path returns without releasing it.
-					Marshal.ReleaseComObject(templateGenerator);
+					NativeMethods.ReleaseComObject(templateGenerator);
 				}
 
 			}
@@ -854,7 +854,7 @@ namespace ObroVik.Prism.VSTO.Wizard
 				MessageBox.Show(excSrc.Message, excSrc.Source, 
 					MessageBoxButtons.OK, MessageBoxIcon.Warning);
 				if (templateGenerator != null)
-					Marshal.ReleaseComObject(templateGenerator);
+					NativeMethods.ReleaseComObject(templateGenerator);
 				if (sw != null) sw.Close();
 				if (outputFile != null) outputFile.Close();
 			}
@@ -862,7 +862,7 @@ namespace ObroVik.Prism.VSTO.Wizard
 			{
 				NativeMethods.DoError(this, exc);
 				if (templateGenerator != null)
-					Marshal.ReleaseComObject(templateGenerator);
+					NativeMethods.ReleaseComObject(templateGenerator);
 				if (sw != null) sw.Close();
 				if (outputFile != null) outputFile.Close();
 			}
@@ -885,7 +885,7 @@ namespace ObroVik.Prism.VSTO.Wizard
 
 			try
 			{
-				Type type = Type.GetTypeFromProgID("ADXVSTOUtils_DelphiPrism.TemplateGenerator");
+				Type type = NativeMethods.GetTypeFromProgID("ADXVSTOUtils_DelphiPrism.TemplateGenerator");
 				if (type == null)
 					throw new Exception("Class TemplateGenerator is not registered.");
 				
@@ -952,7 +952,7 @@ namespace ObroVik.Prism.VSTO.Wizard
 				} 
 				else
 				{
-					Marshal.ReleaseComObject(templateGenerator);
+					NativeMethods.ReleaseComObject(templateGenerator);
 				}
 
 			}
@@ -961,7 +961,7 @@ namespace ObroVik.Prism.VSTO.Wizard
 				MessageBox.Show(excSrc.Message, excSrc.Source, 
 					MessageBoxButtons.OK, MessageBoxIcon.Warning);
 				if (templateGenerator != null)
-					Marshal.ReleaseComObject(templateGenerator);
+					NativeMethods.ReleaseComObject(templateGenerator);
 				if (sw != null) sw.Close();
 				if (outputFile != null) outputFile.Close();
 			}
@@ -969,7 +969,7 @@ namespace ObroVik.Prism.VSTO.Wizard
 			{
 				NativeMethods.DoError(this, exc);
 				if (templateGenerator != null)
-					Marshal.ReleaseComObject(templateGenerator);
+					NativeMethods.ReleaseComObject(templateGenerator);
 				if (sw != null) sw.Close();
 				if (outputFile != null) outputFile.Close();
 			}

@@ -118,7 +118,7 @@ namespace ObroVik.Prism.VSTO.Wizard
                     // The false argument makes an unregistered ProgID return null instead of
                     // throwing, and the null case is turned into a clear error here. Every
                     // template below comes from this COM object.
-                    Type templateGeneratorType = Type.GetTypeFromProgID("ADXVSTOUtils_DelphiPrism.TemplateGenerator", false);
+                    Type templateGeneratorType = NativeMethods.GetTypeFromProgID("ADXVSTOUtils_DelphiPrism.TemplateGenerator", false);
                     if (templateGeneratorType == null)
                         throw new Exception("The TemplateGenerator class is not registered.");
 
@@ -956,7 +956,7 @@ namespace ObroVik.Prism.VSTO.Wizard
                         // This releases the template generator COM object even when an exception
                         // escapes the block above.
                         if (vsdDeployable != null)
-                            Marshal.ReleaseComObject(vsdDeployable);
+                            NativeMethods.ReleaseComObject(vsdDeployable);
                     }
 
                     // The method returns success even if errors were reported by the inner

@@ -19,7 +19,7 @@ namespace ObroVik.Prism.VSTO.Wizard
 			object templateGenerator = null;
 			try
 			{
-				Type type = Type.GetTypeFromProgID("ADXVSTOUtils_DelphiPrism.TemplateGenerator");
+				Type type = NativeMethods.GetTypeFromProgID("ADXVSTOUtils_DelphiPrism.TemplateGenerator");
 				if (type == null)
 					throw new Exception("Class TemplateGenerator is not registered.");
 
@@ -102,7 +102,7 @@ namespace ObroVik.Prism.VSTO.Wizard
 			finally
 			{
 				if (templateGenerator != null)
-					Marshal.ReleaseComObject(templateGenerator);
+					NativeMethods.ReleaseComObject(templateGenerator);
 			}
 			return string.Empty;
 		}

@@ -660,7 +660,7 @@ namespace ObroVik.Prism.VSTO.Wizard
 			if (NativeMethods.CompareOBDELIXStrings(wizard, "WIZARD_NAME = ADXMODULEWIZ"))
 			{
 				string path = string.Empty;
-				Type t = Type.GetTypeFromProgID("ADXNET.ADXVSTOWizard", false);
+				Type t = NativeMethods.GetTypeFromProgID("ADXNET.ADXVSTOWizard", false);
 				if (t != null)
 				{
 					Uri u = new Uri(t.Assembly.CodeBase);

@@ -1,5 +1,7 @@
 using System;
 using System.Globalization;
+using System.Reflection;
+using System.Runtime.InteropServices;
 using System.Windows.Forms;
 
 namespace ObroVik.Prism.VSTO.Wizard
@@ -33,6 +35,42 @@ namespace ObroVik.Prism.VSTO.Wizard
 		public static string GetVSTORegKey(OBDELIXOfficeHostApp host, string progId)
 		{
 			return Globals.GetRegKey(host, progId);
+		}
+
+		/// <summary>
+		/// Type.GetTypeFromProgID. Where the runtime has no COM activation (Mono), the class is
+		/// the loaded one whose [ProgId] matches.
+		/// </summary>
+		public static Type GetTypeFromProgID(string progId, bool throwOnError = false)
+		{
+			try
+			{
+				return Type.GetTypeFromProgID(progId, throwOnError);
+			}
+			catch (NotImplementedException)
+			{
+				foreach (Assembly assembly in AppDomain.CurrentDomain.GetAssemblies())
+				{
+					foreach (Type type in assembly.GetExportedTypes())
+					{
+						ProgIdAttribute[] attributes = (ProgIdAttribute[])type.GetCustomAttributes(typeof(ProgIdAttribute), false);
+						if (attributes.Length > 0 && CompareOBDELIXStrings(attributes[0].Value, progId))
+							return type;
+					}
+				}
+				if (throwOnError)
+					throw new COMException("The class " + progId + " is not registered.");
+				return null;
+			}
+		}
+
+		/// <summary>
+		/// Releases a COM object; an object of this runtime needs no release.
+		/// </summary>
+		public static void ReleaseComObject(object o)
+		{
+			if (Marshal.IsComObject(o))
+				Marshal.ReleaseComObject(o);
 		}
 
 		public static void DoError(object sender, Exception e)

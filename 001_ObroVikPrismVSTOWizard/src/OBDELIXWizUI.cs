@@ -29,7 +29,7 @@ namespace ObroVik.Prism.VSTO.Wizard
 		public OBDELIXWizUI(string vsVersion)
 		{
 			FormBorderStyle = FormBorderStyle.FixedDialog;
-			StartPosition = FormStartPosition.CenterParent;
+			StartPosition = FormStartPosition.CenterScreen;
 			MaximizeBox = false;
 			MinimizeBox = false;
 			ClientSize = new Size(460, 340);
@@ -62,6 +62,7 @@ namespace ObroVik.Prism.VSTO.Wizard
 			Label version = new Label();
 			version.Text = "Office version:";
 			version.SetBounds(12, 204, 140, 20);
+			cmbVersion.Name = "cmbVersion";
 			cmbVersion.DropDownStyle = ComboBoxStyle.DropDownList;
 			cmbVersion.Items.AddRange(new object[] { "2003", "2007" });
 			cmbVersion.SelectedIndex = 0;
@@ -78,6 +79,7 @@ namespace ObroVik.Prism.VSTO.Wizard
 			AddButton(btnNext, "Finish", DialogResult.OK, 280);
 			AddButton(btnCancel, "Cancel", DialogResult.Cancel, 364);
 			AcceptButton = btnNext;
+			ActiveControl = btnNext;
 			CancelButton = btnCancel;
 
 			Controls.AddRange(new Control[] { LbNote, language, ProjectApp, version, cmbVersion, ChkSetup, ChkUser, ChkUAC });

@@ -65,7 +65,7 @@ namespace ObroVik.Prism.VSTO.Wizard
             {
                 String obdelixRuntime = String.Empty;
 
-                Type t = Type.GetTypeFromProgID("ADXNET.ADXVSTOWizard", false);
+                Type t = NativeMethods.GetTypeFromProgID("ADXNET.ADXVSTOWizard", false);
                 if (t != null)
                 {
                     Uri u = new Uri(t.Assembly.CodeBase);

@@ -41,7 +41,7 @@ namespace ObroVik
 				details.ReadOnly = true;
 				details.ScrollBars = ScrollBars.Vertical;
 				details.Text = detail + Environment.NewLine + Environment.NewLine +
-					(exception != null ? exception.GetType().FullName + ": " + exception.Message : string.Empty);
+					(exception != null ? exception.ToString() : string.Empty);
 				details.SetBounds(12, 58, 456, 150);
 				form.Controls.Add(details);
 

@@ -102,6 +102,15 @@ namespace ObroVik.Prism.VSTO.Wizard
 
                 if (runKind == WizardRunKind.AsNewProject)
 		{
+                    // The project is made for the installed Office version, as an added item is
+                    // checked against it.
+                    this.IsOfficeInstalled(ref this.officeVersion);
+                    string projectDirectory = replacementsDictionary["$destinationdirectory$"];
+                    string solutionDirectory = replacementsDictionary["$solutiondirectory$"];
+                    this.NewProject(OBDELIXNewProjectType.Addin, replacementsDictionary["$projectname$"], projectDirectory,
+                        replacementsDictionary["$installpath$"], Convert.ToBoolean(replacementsDictionary["$exclusiveproject$"]),
+                        Path.GetFullPath(solutionDirectory) == Path.GetFullPath(projectDirectory) ? string.Empty : Path.GetFileName(solutionDirectory.TrimEnd('\\', '/')),
+                        false, oxName);
                 }
                 else if (runKind == WizardRunKind.AsNewItem)
                 {
@@ -572,7 +581,7 @@ namespace ObroVik.Prism.VSTO.Wizard
                         wizard.Dispose();
                         // Passing false makes a missing registration return null instead of
                         // throwing, so the explicit check below produces the message.
-                        Type xType = Type.GetTypeFromProgID("ADXVSTOUtils_DelphiPrism.TemplateGenerator", false);
+                        Type xType = NativeMethods.GetTypeFromProgID("ADXVSTOUtils_DelphiPrism.TemplateGenerator", false);
                         if (xType == null)
                             throw new Exception("The TemplateGenerator class is not registered.");
                         string hostAssembly = string.Empty;
@@ -1112,7 +1121,7 @@ namespace ObroVik.Prism.VSTO.Wizard
                             // The generator COM object is released on every path once generation
                             // ends.
                             if (xMgr != null)
-                                Marshal.ReleaseComObject(xMgr);
+                                NativeMethods.ReleaseComObject(xMgr);
                         }
                         break;
                     };
