@@ -7,7 +7,7 @@ namespace DeployPluginsLib80
 {
 	public enum vsdRegisterFile
 	{
-		vsdrfDoNotRegister = 0
+		vsdrfDoNotRegister = 1
 	}
 
 	/// <summary>The automation object (Project.Object) of a setup project.</summary>

@@ -1,0 +1,58 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using EnvDTE;
+using Microsoft.VisualStudio.TemplateWizard;
+using ObroVik.Prism.VSTO.Wizard;
+using ObroVik.StandIns;
+
+/// <summary>
+/// Plays Visual Studio's part for the wizards, on the stand-in IDE (stubs/):
+///   Example.exe new &lt;folder&gt;          a new Oxygene add-in project through the .vsz wizard
+///   Example.exe vstemplate &lt;folder&gt;   the same through the .vstemplate wizard
+/// The wizard's dialog shows; choose the Office application and version and press Finish.
+/// </summary>
+internal static class Program
+{
+	[STAThread]
+	private static int Main(string[] args)
+	{
+		if (args.Length < 2)
+		{
+			Console.Error.WriteLine("usage: Example.exe new|vstemplate <folder>");
+			return 2;
+		}
+		string folder = Path.GetFullPath(args[1]);
+		string location = Path.Combine(folder, "MyAddin");
+		// What Visual Studio 2008, its Tools for Office, the Oxygene package, the Windows SDK and
+		// Office 2007 would have registered.
+		Installation.VisualStudio("9.0", Path.Combine(folder, "sdk"));
+		Installation.Office("Outlook", 12);
+		VisualStudio ide = new VisualStudio("9.0");
+		string installPath = Path.Combine(folder, @"vs\Common7\IDE\");
+
+		if (args[0] == "new")
+		{
+			object[] context = { "{0F90E1D0-4999-11D1-B6D1-00A0C90F2744}", "MyAddin", location, installPath, true, string.Empty, false, "3.5" };
+			object[] custom = { "WIZARD_NAME = ADXVSTOWIZ", string.Empty, "WIZARD_UI = TRUE", "WIZARD_INSTALL_PATH = " + Path.Combine(folder, "bin") };
+			wizardResult result = wizardResult.wizardResultFailure;
+			new ADXVSTOWizard().Execute(ide.Application, ide.MainWindow.HWnd, ref context, ref custom, ref result);
+			Console.WriteLine(result);
+		}
+		else
+		{
+			Dictionary<string, string> replacements = new Dictionary<string, string>
+			{
+				{ "$targetframeworkversion$", "3.5" }, { "$projectname$", "MyAddin" }, { "$destinationdirectory$", location },
+				{ "$solutiondirectory$", location }, { "$installpath$", installPath }, { "$exclusiveproject$", "True" }
+			};
+			new ADXVSTO3Wizard().RunStarted(ide.Application, replacements, WizardRunKind.AsNewProject, new object[0]);
+		}
+		if (Directory.Exists(location))
+		{
+			foreach (string file in Directory.GetFiles(location, "*", SearchOption.AllDirectories))
+				Console.WriteLine(file.Substring(folder.Length + 1));
+		}
+		return 0;
+	}
+}
