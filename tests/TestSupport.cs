@@ -3,6 +3,8 @@ using System.CodeDom.Compiler;
 using System.IO;
 using System.Linq;
 using Microsoft.CSharp;
+using Microsoft.Win32;
+using ObroVik.StandIns;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -44,6 +46,28 @@ namespace ObroVik.Tests
 			CompilerResults results = new CSharpCodeProvider().CompileAssemblyFromSource(parameters, source);
 			Assert.False(results.Errors.HasErrors, string.Join("\n", results.Errors.Cast<CompilerError>().Select(e => e.ToString())));
 			return path;
+		}
+	}
+
+	/// <summary>
+	/// A test on the stand-in Visual Studio 2008, with its Tools for Office, the Oxygene package,
+	/// the SDK and Outlook 2007 installed, over a temporary folder.
+	/// </summary>
+	public abstract class StandInTest : IDisposable
+	{
+		protected readonly TempFolder folder = new TempFolder();
+		protected readonly VisualStudio ide = new VisualStudio("9.0");
+
+		protected StandInTest()
+		{
+			Installation.VisualStudio("9.0", folder.File("sdk"));
+			Installation.Office("Outlook", 12);
+		}
+
+		public void Dispose()
+		{
+			Registry.ClassesRoot.DeleteSubKeyTree("Outlook.Application", false);
+			folder.Dispose();
 		}
 	}
 }

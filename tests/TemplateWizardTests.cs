@@ -1,0 +1,76 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using Microsoft.VisualStudio.TemplateWizard;
+using Microsoft.Win32;
+using ObroVik.Prism.VSTO.Wizard;
+using ObroVik.StandIns;
+using Xunit;
+
+namespace ObroVik.Tests
+{
+	public class TemplateWizardTests : StandInTest
+	{
+		/// <summary>An Oxygene VSTO 3 add-in project file for the application, selected in the IDE.</summary>
+		private void SelectProject(string application)
+		{
+			string file = folder.File(application + ".oxygene");
+			File.WriteAllText(file,
+				"<Project xmlns=\"http://schemas.microsoft.com/developer/msbuild/2003\">\n" +
+				"  <ProjectExtensions><VisualStudio><FlavorProperties GUID=\"{BAA0C2D2-18E2-41B9-852F-F413020CAA33}\">\n" +
+				"    <ProjectProperties HostName=\"" + application + "\" OfficeVersion=\"12.0\" ApplicationType=\"" + application + "\" />\n" +
+				"    <Host Name=\"" + application + "\"><HostItem Name=\"ThisAddIn\" CanonicalName=\"ThisAddIn\" /></Host>\n" +
+				"    <ProjectClient><VSTO_CompatibleProducts><Product Code=\"{XX12XXXX-XXXX-XXXX-X000-X000000FF1CE}\" /></VSTO_CompatibleProducts></ProjectClient>\n" +
+				"  </FlavorProperties></VisualStudio></ProjectExtensions>\n" +
+				"</Project>\n");
+			ide.Selected.Clear();
+			ide.Selected.Add(ide.Solution.AddFromFile(file, false));
+		}
+
+		private bool AddItem()
+		{
+			ADXVSTO3Wizard wizard = new ADXVSTO3Wizard();
+			wizard.RunStarted(ide.Application, new Dictionary<string, string> { { "$targetframeworkversion$", "3.5" } }, WizardRunKind.AsNewItem, new object[0]);
+			return wizard.ShouldAddProjectItem("OutlookFormRegion.pas");
+		}
+
+		[Fact]
+		public void AcceptsItemsOnlyForOutlookProjects()
+		{
+			SelectProject("Outlook");
+			using (Dialogs dialogs = new Dialogs())
+			{
+				Assert.True(AddItem());
+				Assert.Empty(dialogs.Seen);
+			}
+
+			SelectProject("Excel");
+			using (Dialogs dialogs = new Dialogs())
+			{
+				Assert.False(AddItem());
+				Assert.Contains("The wrong target application.", dialogs.All);
+			}
+		}
+
+		[Fact]
+		public void MakesTheProject()
+		{
+			string location = folder.File("MyAddin");
+			Dictionary<string, string> replacements = new Dictionary<string, string>
+			{
+				{ "$targetframeworkversion$", "3.5" }, { "$projectname$", "MyAddin" }, { "$destinationdirectory$", location },
+				{ "$solutiondirectory$", location }, { "$installpath$", folder.File(@"vs\Common7\IDE\") }, { "$exclusiveproject$", "True" }
+			};
+			using (new Dialogs(NewProjectTests.Finish("Outlook", "2007")))
+				new ADXVSTO3Wizard().RunStarted(ide.Application, replacements, WizardRunKind.AsNewProject, new object[0]);
+
+			string project = File.ReadAllText(Path.Combine(location, "MyAddin_temp.oxygene"));
+			Assert.Contains("<OfficeApplication>Outlook</OfficeApplication>", project);
+			Assert.Contains("OfficeVersion=\"12.0\"", project);
+			Assert.Contains("<Reference Include=\"Microsoft.Office.Tools.v9.0\">", project);
+			Assert.Contains("OBDELIXModule.Initialize(self, typeOf(OBDELIXModule));", File.ReadAllText(Path.Combine(location, "ThisAddIn.pas")));
+			Assert.True(File.Exists(Path.Combine(location, "MyAddin.sln")));
+			Assert.Equal("ThisAddIn.pas", ide.ActiveWindow.Caption);
+		}
+	}
+}
