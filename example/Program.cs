@@ -10,7 +10,9 @@ using ObroVik.StandIns;
 /// Plays Visual Studio's part for the wizards, on the stand-in IDE (stubs/):
 ///   Example.exe new &lt;folder&gt;          a new Oxygene add-in project through the .vsz wizard
 ///   Example.exe vstemplate &lt;folder&gt;   the same through the .vstemplate wizard
-/// The wizard's dialog shows; choose the Office application and version and press Finish.
+///   Example.exe item &lt;project file&gt; &lt;wizard&gt; &lt;item&gt;   an ObroVik item, for example
+///                                         "item MyAddin.csproj OUTLOOKITEMEVENTSWIZ ItemEvents.cs"
+/// The new-project dialog shows; choose the Office application and version and press Finish.
 /// </summary>
 internal static class Program
 {
@@ -19,10 +21,11 @@ internal static class Program
 	{
 		if (args.Length < 2)
 		{
-			Console.Error.WriteLine("usage: Example.exe new|vstemplate <folder>");
+			Console.Error.WriteLine("usage: Example.exe new|vstemplate <folder> | item <project file> <wizard> <item>");
 			return 2;
 		}
-		string folder = Path.GetFullPath(args[1]);
+		string path = Path.GetFullPath(args[1]);
+		string folder = args[0] == "item" ? Path.GetDirectoryName(path) : path;
 		string location = Path.Combine(folder, "MyAddin");
 		// What Visual Studio 2008, its Tools for Office, the Oxygene package, the Windows SDK and
 		// Office 2007 would have registered.
@@ -31,7 +34,16 @@ internal static class Program
 		VisualStudio ide = new VisualStudio("9.0");
 		string installPath = Path.Combine(folder, @"vs\Common7\IDE\");
 
-		if (args[0] == "new")
+		if (args[0] == "item")
+		{
+			Project project = ide.Application.Solution.AddFromFile(path, false);
+			object[] context = { "{0F90E1D1-4999-11D1-B6D1-00A0C90F2744}", project.Name, project.ProjectItems, folder, args[3], installPath, false };
+			object[] custom = { "WIZARD_NAME = " + args[2], string.Empty };
+			wizardResult result = wizardResult.wizardResultFailure;
+			new ADXVSTOWizard().Execute(ide.Application, ide.MainWindow.HWnd, ref context, ref custom, ref result);
+			Console.WriteLine(result);
+		}
+		else if (args[0] == "new")
 		{
 			object[] context = { "{0F90E1D0-4999-11D1-B6D1-00A0C90F2744}", "MyAddin", location, installPath, true, string.Empty, false, "3.5" };
 			object[] custom = { "WIZARD_NAME = ADXVSTOWIZ", string.Empty, "WIZARD_UI = TRUE", "WIZARD_INSTALL_PATH = " + Path.Combine(folder, "bin") };

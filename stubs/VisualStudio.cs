@@ -291,7 +291,9 @@ namespace ObroVik.StandIns
 					case ".csproj": return "{FAE04EC0-301F-11D3-BF4B-00C04F79EFBC}";
 					case ".vbproj": return "{F184B08F-C81C-45F6-A57F-5ABD9991F28F}";
 					case ".vdproj": return "{54435603-DBB4-11D2-8724-00A0C9A8B90C}";
-					default: return "{656346D9-4656-40DA-A068-22D5425D4639}";
+					case ".vcproj": return "{8BC9CEB8-8B4A-11D0-8D11-00A0C91BC942}";
+					case ".oxygene": return "{656346D9-4656-40DA-A068-22D5425D4639}";
+					default: throw new NotSupportedException("Unknown project type: " + FullName);
 				}
 			}
 		}

@@ -11,20 +11,10 @@ namespace ObroVik.Tests
 {
 	public class TemplateWizardTests : StandInTest
 	{
-		/// <summary>An Oxygene VSTO 3 add-in project file for the application, selected in the IDE.</summary>
 		private void SelectProject(string application)
 		{
-			string file = folder.File(application + ".oxygene");
-			File.WriteAllText(file,
-				"<Project xmlns=\"http://schemas.microsoft.com/developer/msbuild/2003\">\n" +
-				"  <ProjectExtensions><VisualStudio><FlavorProperties GUID=\"{BAA0C2D2-18E2-41B9-852F-F413020CAA33}\">\n" +
-				"    <ProjectProperties HostName=\"" + application + "\" OfficeVersion=\"12.0\" ApplicationType=\"" + application + "\" />\n" +
-				"    <Host Name=\"" + application + "\"><HostItem Name=\"ThisAddIn\" CanonicalName=\"ThisAddIn\" /></Host>\n" +
-				"    <ProjectClient><VSTO_CompatibleProducts><Product Code=\"{XX12XXXX-XXXX-XXXX-X000-X000000FF1CE}\" /></VSTO_CompatibleProducts></ProjectClient>\n" +
-				"  </FlavorProperties></VisualStudio></ProjectExtensions>\n" +
-				"</Project>\n");
 			ide.Selected.Clear();
-			ide.Selected.Add(ide.Solution.AddFromFile(file, false));
+			ide.Selected.Add(OpenProject(application + ".oxygene", application));
 		}
 
 		private bool AddItem()

@@ -64,6 +64,21 @@ namespace ObroVik.Tests
 			Installation.Office("Outlook", 12);
 		}
 
+		/// <summary>A VSTO 3 add-in project file for the Office application, opened in the IDE.</summary>
+		protected StandInProject OpenProject(string fileName, string application)
+		{
+			string file = folder.File(fileName);
+			File.WriteAllText(file,
+				"<Project xmlns=\"http://schemas.microsoft.com/developer/msbuild/2003\">\n" +
+				"  <ProjectExtensions><VisualStudio><FlavorProperties GUID=\"{BAA0C2D2-18E2-41B9-852F-F413020CAA33}\">\n" +
+				"    <ProjectProperties HostName=\"" + application + "\" OfficeVersion=\"12.0\" ApplicationType=\"" + application + "\" />\n" +
+				"    <Host Name=\"" + application + "\"><HostItem Name=\"ThisAddIn\" CanonicalName=\"ThisAddIn\" /></Host>\n" +
+				"    <ProjectClient><VSTO_CompatibleProducts><Product Code=\"{XX12XXXX-XXXX-XXXX-X000-X000000FF1CE}\" /></VSTO_CompatibleProducts></ProjectClient>\n" +
+				"  </FlavorProperties></VisualStudio></ProjectExtensions>\n" +
+				"</Project>\n");
+			return ide.Solution.AddFromFile(file, false);
+		}
+
 		public void Dispose()
 		{
 			Registry.ClassesRoot.DeleteSubKeyTree("Outlook.Application", false);
