@@ -688,6 +688,89 @@ namespace ObroVik.Prism.VSTO.Wizard
 				this.application.ExecuteCommand("File.SaveAll", "");
 			}
 		}
+		/// <summary>
+		/// Visual Studio has sited the package: it takes the IDE, loads the About box's resource
+		/// library as a data file, and hooks the IDE's clean and build commands.
+		/// </summary>
+		protected override void Initialize()
+		{
+			using (ServiceProvider serviceProvider = new ServiceProvider(GetService(typeof(IOleServiceProvider)) as IOleServiceProvider))
+				this.application = serviceProvider.GetService(typeof(_DTE)) as _DTE;
+			this.rootPath = Path.GetDirectoryName(new Uri(GetType().Assembly.CodeBase).LocalPath);
+			this.fullDllName = Path.Combine(Path.Combine(this.rootPath, this.relativePath), this.dllName);
+			try
+			{
+				this.hDllModule = LoadLibraryEx(this.fullDllName, IntPtr.Zero, LOAD_LIBRARY_AS_DATAFILE);
+			}
+			catch (EntryPointNotFoundException)
+			{
+				// No Win32 loader (Mono): the About box strings stay empty.
+			}
+
+			// The clean and build commands of the IDE's standard command set, on the context
+			// menu (CTX), the selection (PRJ) and the solution (SLN).
+			const string vsStd97 = "{5EFC7975-14BC-11CF-9B2B-00AA00573819}";
+			Events events = this.application.Events;
+			this.cleanCTXEvents = events.get_CommandEvents(vsStd97, 895);
+			this.cleanPRJEvents = events.get_CommandEvents(vsStd97, 889);
+			this.cleanCTXEvents.BeforeExecute += new _dispCommandEvents_BeforeExecuteEventHandler(this.CleanBeforeExecute);
+			this.cleanPRJEvents.BeforeExecute += new _dispCommandEvents_BeforeExecuteEventHandler(this.CleanBeforeExecute);
+			this.buildCTXEvents = events.get_CommandEvents(vsStd97, 892);
+			this.rebuildCTXEvents = events.get_CommandEvents(vsStd97, 893);
+			this.buildPRJEvents = events.get_CommandEvents(vsStd97, 886);
+			this.rebuildPRJEvents = events.get_CommandEvents(vsStd97, 887);
+			this.buildSLNEvents = events.get_CommandEvents(vsStd97, 882);
+			this.rebuildSLNEvents = events.get_CommandEvents(vsStd97, 883);
+			foreach (CommandEvents build in new CommandEvents[] { this.buildCTXEvents, this.rebuildCTXEvents,
+				this.buildPRJEvents, this.rebuildPRJEvents, this.buildSLNEvents, this.rebuildSLNEvents })
+				build.BeforeExecute += new _dispCommandEvents_BeforeExecuteEventHandler(this.BuildBeforeExecute);
+			this.vstoBuildEvents = events.BuildEvents;
+			this.vstoBuildEvents.OnBuildProjConfigDone += new _dispBuildEvents_OnBuildProjConfigDoneEventHandler(this.BuildProjConfigDone);
+		}
+
+		/// <summary>
+		/// Before the IDE builds the solution or the selection, the VSTO projects among them are
+		/// remembered, so that their primary output is registered once they are built.
+		/// </summary>
+		private void BuildBeforeExecute(string Guid, int ID, object CustomIn, object CustomOut, ref bool CancelDefault)
+		{
+			CancelDefault = false;
+			this.mode = OBDELIXMode.Register;
+			this.slnProjects = new ArrayList();
+			IEnumerable projects = (ID == 882 || ID == 883) ? (IEnumerable)this.application.Solution.Projects : (IEnumerable)this.application.ActiveSolutionProjects;
+			foreach (Project project in projects)
+			{
+				if (this.GetOfficeVersion(project) > 0)
+					this.slnProjects.Add(project);
+			}
+		}
+
+		/// <summary>
+		/// After a remembered project is built, its primary output is registered in a separate
+		/// application domain, with a code group for Office 2003 projects.
+		/// </summary>
+		private void BuildProjConfigDone(string Project, string ProjectConfig, string Platform, string SolutionConfig, bool Success)
+		{
+			if (this.mode != OBDELIXMode.Register || !Success)
+				return;
+			try
+			{
+				foreach (Project project in this.slnProjects)
+				{
+					if (project.UniqueName == Project)
+					{
+						this.primaryOutput = this.GetPrimaryOutput(project, this.application.Solution.SolutionBuild);
+						if (System.IO.File.Exists(this.primaryOutput))
+							RegistrationRunner.Execute(this.primaryOutput, this.Handle.ToInt32(), this.mode, this.GetOfficeVersion(project) == 11);
+					}
+				}
+			}
+			catch (Exception ex)
+			{
+				NativeMethods.DoError(this, ex);
+			}
+		}
+
 		#region Overrides
 
 		/// <summary>

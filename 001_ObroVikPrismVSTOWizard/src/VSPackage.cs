@@ -118,7 +118,7 @@ namespace ObroVik.Prism.VSTO.Wizard
 	/// <summary>
 	/// The command set of the package's menu resource.
 	/// </summary>
-	internal static class GuidList
+	public static class GuidList
 	{
 		public static readonly Guid guidVSTOPackageCmdSet = new Guid("8A6B4E52-3F0D-4C1B-9E27-5D7C2A91B6F3");
 	}
