@@ -2,7 +2,10 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using EnvDTE;
+using Microsoft.VisualStudio.OLE.Interop;
+using Microsoft.VisualStudio.Shell.Interop;
 using Microsoft.VisualStudio.TemplateWizard;
+using Microsoft.Win32;
 using ObroVik.Prism.VSTO.Wizard;
 using ObroVik.StandIns;
 
@@ -12,6 +15,8 @@ using ObroVik.StandIns;
 ///   Example.exe vstemplate &lt;folder&gt;   the same through the .vstemplate wizard
 ///   Example.exe item &lt;project file&gt; &lt;wizard&gt; &lt;item&gt;   an ObroVik item, for example
 ///                                         "item MyAddin.csproj OUTLOOKITEMEVENTSWIZ ItemEvents.cs"
+///   Example.exe package &lt;project file&gt;  registers the package, sites it, selects the project and
+///                                         sends the clean command 0x0540, the IDE's build and clean
 /// The new-project dialog shows; choose the Office application and version and press Finish.
 /// </summary>
 internal static class Program
@@ -21,11 +26,11 @@ internal static class Program
 	{
 		if (args.Length < 2)
 		{
-			Console.Error.WriteLine("usage: Example.exe new|vstemplate <folder> | item <project file> <wizard> <item>");
+			Console.Error.WriteLine("usage: Example.exe new|vstemplate <folder> | item <project file> <wizard> <item> | package <project file>");
 			return 2;
 		}
 		string path = Path.GetFullPath(args[1]);
-		string folder = args[0] == "item" ? Path.GetDirectoryName(path) : path;
+		string folder = args[0] == "item" || args[0] == "package" ? Path.GetDirectoryName(path) : path;
 		string location = Path.Combine(folder, "MyAddin");
 		// What Visual Studio 2008, its Tools for Office, the Oxygene package, the Windows SDK and
 		// Office 2007 would have registered.
@@ -34,7 +39,31 @@ internal static class Program
 		VisualStudio ide = new VisualStudio("9.0");
 		string installPath = Path.Combine(folder, @"vs\Common7\IDE\");
 
-		if (args[0] == "item")
+		if (args[0] == "package")
+		{
+			// As the registration tool, for Visual Studio 2008 as the product's setup flags it.
+			using (RegistryKey flags = Registry.LocalMachine.CreateSubKey(@"SOFTWARE\ObroVik\InstalledProducts\VSTO Support for Delphi Prism"))
+				flags.SetValue("VS2008", 1);
+			ADXVSTOPackage.PackageRegister(typeof(ADXVSTOPackage));
+			using (RegistryKey packages = Registry.LocalMachine.OpenSubKey(@"Software\Microsoft\VisualStudio\9.0\Packages"))
+				Console.WriteLine("registered: " + string.Join(", ", packages.GetSubKeyNames()));
+
+			// As the IDE: site the package, select the project, send its command and the IDE's own.
+			ADXVSTOPackage package = new ADXVSTOPackage();
+			((IVsPackage)package).SetSite(ide);
+			ide.Selected.Add(ide.Solution.AddFromFile(path, false));
+			Guid group = GuidList.guidVSTOPackageCmdSet;
+			OLECMD[] commands = { new OLECMD { cmdID = 0x0540 } };
+			((IOleCommandTarget)package).QueryStatus(ref group, 1, commands, IntPtr.Zero);
+			Console.WriteLine("0x0540 status: " + (OLECMDF)commands[0].cmdf);
+			Console.WriteLine("0x0540 exec: " + ((IOleCommandTarget)package).Exec(ref group, 0x0540, 0, IntPtr.Zero, IntPtr.Zero));
+			ide.Application.ExecuteCommand("Build.BuildSelection", string.Empty);
+			ide.Application.ExecuteCommand("Build.CleanSelection", string.Empty);
+			((IVsPackage)package).Close();
+			ADXVSTOPackage.PackageUnregister(typeof(ADXVSTOPackage));
+			Console.WriteLine("unregistered");
+		}
+		else if (args[0] == "item")
 		{
 			Project project = ide.Application.Solution.AddFromFile(path, false);
 			object[] context = { "{0F90E1D1-4999-11D1-B6D1-00A0C90F2744}", project.Name, project.ProjectItems, folder, args[3], installPath, false };

@@ -12,8 +12,11 @@ using EnvDTE;
 
 namespace ObroVik.StandIns
 {
-	public class VisualStudio
+	public class VisualStudio : Microsoft.VisualStudio.OLE.Interop.IServiceProvider
 	{
+		/// <summary>Visual Studio's standard command set, with the build and clean commands.</summary>
+		public const string VSStd97 = "{5EFC7975-14BC-11CF-9B2B-00AA00573819}";
+		private readonly StandInEvents events = new StandInEvents();
 		private readonly StandInWindows windows;
 		private readonly StandInSolution solution;
 
@@ -50,12 +53,36 @@ namespace ObroVik.StandIns
 			get { return Selected.ConvertAll(p => (Project)Automation.Wrap(p, typeof(Project))).ToArray(); }
 		}
 
+		public StandInEvents Events { get { return events; } }
+
+		/// <summary>
+		/// Saves all, or builds or cleans the selected projects. Nothing is compiled: the build
+		/// raises the command's events and, for each selected project, that it was built.
+		/// </summary>
 		public void ExecuteCommand(string commandName, string commandArgs)
 		{
 			if (NameIs(commandName, "File.SaveAll"))
 				solution.SaveAll();
+			else if (NameIs(commandName, "Build.CleanSelection"))
+				events.get_CommandEvents(VSStd97, 889).Raise();
+			else if (NameIs(commandName, "Build.BuildSelection"))
+			{
+				events.get_CommandEvents(VSStd97, 886).Raise();
+				foreach (StandInProject project in Selected)
+					events.BuildEvents.Raise(project.UniqueName);
+			}
 			else
 				throw new ArgumentException("No such command: " + commandName);
+		}
+
+		/// <summary>The services Visual Studio gives a package: the IDE itself.</summary>
+		public int QueryService(ref Guid guidService, ref Guid riid, out IntPtr ppvObject)
+		{
+			ppvObject = IntPtr.Zero;
+			if (guidService != typeof(_DTE).GUID)
+				return unchecked((int)0x80004002);
+			ppvObject = System.Runtime.InteropServices.Marshal.GetIUnknownForObject(Application);
+			return 0;
 		}
 
 		internal static bool NameIs(object name, string value)
@@ -180,6 +207,12 @@ namespace ObroVik.StandIns
 
 		public string FullName { get; private set; }
 		public StandInSolution Projects { get { return this; } }
+		public StandInConfiguration SolutionBuild { get { return new StandInConfiguration(null); } }
+
+		public IEnumerator GetEnumerator()
+		{
+			return projects.ConvertAll(p => Automation.Wrap(p, typeof(Project))).GetEnumerator();
+		}
 		public int Count { get { return projects.Count; } }
 
 		public StandInProject Item(object index)
@@ -280,6 +313,35 @@ namespace ObroVik.StandIns
 		public string FullName { get; private set; }
 		public string Name { get { return Path.GetFileNameWithoutExtension(FullName); } }
 		public object Object { get; protected set; }
+		public string UniqueName { get { return FullName; } }
+
+		/// <summary>FullPath, AssemblyName, OutputFileName and DefaultNamespace, read from the project file.</summary>
+		public StandInProperties Properties
+		{
+			get
+			{
+				string assemblyName = Value("AssemblyName", null);
+				return new StandInProperties("FullPath", Path.GetDirectoryName(FullName) + Path.DirectorySeparatorChar,
+					"AssemblyName", assemblyName, "OutputFileName", assemblyName + ".dll", "DefaultNamespace", Value("RootNamespace", null));
+			}
+		}
+
+		public StandInProject ConfigurationManager { get { return this; } }
+		public StandInConfiguration ActiveConfiguration { get { return new StandInConfiguration(this); } }
+
+		/// <summary>
+		/// The text of the first element of that name; with a configuration, the first in a
+		/// PropertyGroup whose Condition names it.
+		/// </summary>
+		internal string Value(string name, string configuration)
+		{
+			foreach (XmlElement element in Elements(name))
+			{
+				if (configuration == null || ((XmlElement)element.ParentNode).GetAttribute("Condition").Contains("'" + configuration + "'"))
+					return element.InnerText;
+			}
+			return string.Empty;
+		}
 		public DTE DTE { get { return ide.Application; } }
 
 		public string Kind
@@ -465,5 +527,98 @@ namespace ObroVik.StandIns
 		public string Path { get; private set; }
 		public bool CopyLocal { get; set; }
 		public bool SpecificVersion { get; set; }
+	}
+
+	public class StandInConfiguration
+	{
+		private readonly StandInProject project;
+
+		internal StandInConfiguration(StandInProject project)
+		{
+			this.project = project;
+		}
+
+		public StandInConfiguration ActiveConfiguration { get { return this; } }
+		public string Name { get { return "Debug"; } }
+		public string ConfigurationName { get { return Name; } }
+
+		public StandInProperties Properties
+		{
+			get { return new StandInProperties("OutputPath", project.Value("OutputPath", Name)); }
+		}
+	}
+
+	public class StandInProperties
+	{
+		private readonly List<StandInProperty> properties = new List<StandInProperty>();
+
+		internal StandInProperties(params string[] namesAndValues)
+		{
+			for (int i = 0; i < namesAndValues.Length; i += 2)
+				properties.Add(new StandInProperty { Name = namesAndValues[i], Value = namesAndValues[i + 1] });
+		}
+
+		public int Count { get { return properties.Count; } }
+
+		public StandInProperty Item(object index)
+		{
+			if (index is int)
+				return properties[(int)index - 1];
+			return properties.Find(p => VisualStudio.NameIs(index, p.Name));
+		}
+	}
+
+	public class StandInProperty
+	{
+		public string Name { get; set; }
+		public object Value { get; set; }
+	}
+
+	public class StandInEvents
+	{
+		private readonly Dictionary<string, StandInCommandEvents> commands = new Dictionary<string, StandInCommandEvents>();
+		private readonly StandInBuildEvents buildEvents = new StandInBuildEvents();
+
+		public StandInBuildEvents BuildEvents { get { return buildEvents; } }
+
+		public StandInCommandEvents get_CommandEvents(string guid, int id)
+		{
+			string key = guid.ToUpperInvariant() + ":" + id;
+			if (!commands.ContainsKey(key))
+				commands[key] = new StandInCommandEvents(guid, id);
+			return commands[key];
+		}
+	}
+
+	public class StandInCommandEvents
+	{
+		private readonly string guid;
+		private readonly int id;
+
+		internal StandInCommandEvents(string guid, int id)
+		{
+			this.guid = guid;
+			this.id = id;
+		}
+
+		public event _dispCommandEvents_BeforeExecuteEventHandler BeforeExecute;
+
+		internal void Raise()
+		{
+			bool cancel = false;
+			if (BeforeExecute != null)
+				BeforeExecute(guid, id, null, null, ref cancel);
+		}
+	}
+
+	public class StandInBuildEvents
+	{
+		public event _dispBuildEvents_OnBuildProjConfigDoneEventHandler OnBuildProjConfigDone;
+
+		internal void Raise(string project)
+		{
+			if (OnBuildProjConfigDone != null)
+				OnBuildProjConfigDone(project, "Debug|AnyCPU", "Any CPU", "Debug", true);
+		}
 	}
 }
