@@ -70,6 +70,9 @@ namespace ObroVik.Tests
 			string file = folder.File(fileName);
 			File.WriteAllText(file,
 				"<Project xmlns=\"http://schemas.microsoft.com/developer/msbuild/2003\">\n" +
+				"  <PropertyGroup><AssemblyName>MyAddin</AssemblyName><RootNamespace>MyAddin</RootNamespace></PropertyGroup>\n" +
+				"  <PropertyGroup Condition=\" '$(Configuration)' == 'Debug' \"><OutputPath>.\\bin\\Debug\\</OutputPath></PropertyGroup>\n" +
+				"  <ItemGroup><Reference Include=\"Microsoft.Office.Tools.Common.v9.0\" /></ItemGroup>\n" +
 				"  <ProjectExtensions><VisualStudio><FlavorProperties GUID=\"{BAA0C2D2-18E2-41B9-852F-F413020CAA33}\">\n" +
 				"    <ProjectProperties HostName=\"" + application + "\" OfficeVersion=\"12.0\" ApplicationType=\"" + application + "\" />\n" +
 				"    <Host Name=\"" + application + "\"><HostItem Name=\"ThisAddIn\" CanonicalName=\"ThisAddIn\" /></Host>\n" +
