@@ -342,6 +342,7 @@ namespace ObroVik.StandIns
 			}
 			return string.Empty;
 		}
+
 		public DTE DTE { get { return ide.Application; } }
 
 		public string Kind

@@ -13,8 +13,9 @@ namespace ObroVik.Tests
 
 		public AddinFixture()
 		{
-			// Outlook is installed, Excel is not.
+			// Outlook is installed, Excel is not; HKEY_CLASSES_ROOT\CLSID is there, as on Windows.
 			Registry.ClassesRoot.CreateSubKey(@"Outlook.Application\CurVer").SetValue("", "Outlook.Application.12");
+			Registry.ClassesRoot.CreateSubKey("CLSID").Close();
 			Compiler.Library(Folder.File("myaddin.dll"), DeploymentTests.AddinSource);
 		}
 
@@ -37,13 +38,15 @@ namespace MyAddin
 	public class ThisAddIn { internal Type GetModuleType() { return typeof(AddinModule); } }
 	[Guid(""5C3C1E8A-0B7B-4E1F-9A55-0D2F7E1B9A03"")]
 	public class NoProgIdAddIn { internal Type GetModuleType() { return typeof(NoProgIdModule); } }
+	[Guid(""5C3C1E8A-0B7B-4E1F-9A55-0D2F7E1B9A05"")]
+	public class AllUsersAddIn { internal Type GetModuleType() { return typeof(AllUsersModule); } }
 	[Guid(""5C3C1E8A-0B7B-4E1F-9A55-0D2F7E1B9A02""), ProgId(""MyAddin.AddinModule"")]
 	public class AddinModule : Component
 	{
 		public static int Uninstalled;
 		public virtual string GetProgID() { return ""MyAddin.AddinModule""; }
 		public string AddinName { get { return ""My Add-in""; } }
-		public bool RegisterForAllUsers { get { return false; } }
+		public virtual bool RegisterForAllUsers { get { return false; } }
 		public int SupportedApps { get { return 4 | 1; } }
 		public string Description { get { return ""Adds things to Outlook.""; } }
 		public int LoadBehavior { get { return 3; } }
@@ -51,6 +54,12 @@ namespace MyAddin
 	}
 	[Guid(""5C3C1E8A-0B7B-4E1F-9A55-0D2F7E1B9A04"")]
 	public class NoProgIdModule : AddinModule { public override string GetProgID() { return """"; } }
+	[Guid(""5C3C1E8A-0B7B-4E1F-9A55-0D2F7E1B9A06"")]
+	public class AllUsersModule : AddinModule
+	{
+		public override string GetProgID() { return ""MyAddin.AllUsersModule""; }
+		public override bool RegisterForAllUsers { get { return true; } }
+	}
 }";
 
 		private const string Clsid = "{5C3C1E8A-0B7B-4E1F-9A55-0D2F7E1B9A02}";
@@ -164,6 +173,33 @@ namespace MyAddin
 			Assert.True(loader.ClickOnceRegisterForComInterop(false, "assembly", folder.File("myaddin.dll"), false, null));
 			Assert.False(Exists(@"Software\Classes\CLSID\" + Clsid));
 			Assert.False(Exists(@"Software\Classes\MyAddin.AddinModule"));
+		}
+
+		[Fact]
+		public void RegistersForAllUsers()
+		{
+			string manifest = Manifest("MyAddin.AllUsersAddIn");
+			string clsid = @"CLSID\{5C3C1E8A-0B7B-4E1F-9A55-0D2F7E1B9A06}";
+			string machineKey = @"Software\Microsoft\Office\Outlook\Addins\MyAddin.AllUsersModule";
+			VSTOLoaderSupport loader = new VSTOLoaderSupport();
+
+			loader.ClickOnceRegistrationService_2(new[] { "/install=" + manifest }, 0);
+			using (RegistryKey key = Registry.ClassesRoot.OpenSubKey(clsid + @"\InprocServer32"))
+				Assert.Equal(Globals.GetVSTOLoaderPath(), key.GetValue(""));
+			using (RegistryKey key = Registry.ClassesRoot.OpenSubKey(@"MyAddin.AllUsersModule\CLSID"))
+				Assert.Equal("{5C3C1E8A-0B7B-4E1F-9A55-0D2F7E1B9A06}", key.GetValue(""));
+			using (RegistryKey key = Registry.LocalMachine.OpenSubKey(machineKey))
+			{
+				Assert.Equal("My Add-in", key.GetValue("FriendlyName"));
+				Assert.Null(key.GetValue("OBDELIXStartMode"));
+			}
+			Assert.True(Exists(machineKey));
+
+			loader.ClickOnceRegistrationService_2(new[] { "/uninstall=" + manifest }, 0);
+			Assert.Null(Registry.ClassesRoot.OpenSubKey(clsid));
+			Assert.Null(Registry.ClassesRoot.OpenSubKey("MyAddin.AllUsersModule"));
+			Assert.Null(Registry.LocalMachine.OpenSubKey(machineKey));
+			Assert.False(Exists(machineKey));
 		}
 	}
 }

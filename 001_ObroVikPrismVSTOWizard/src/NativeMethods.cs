@@ -51,6 +51,8 @@ namespace ObroVik.Prism.VSTO.Wizard
 			{
 				foreach (Assembly assembly in AppDomain.CurrentDomain.GetAssemblies())
 				{
+					if (assembly.IsDynamic)
+						continue;
 					foreach (Type type in assembly.GetExportedTypes())
 					{
 						ProgIdAttribute[] attributes = (ProgIdAttribute[])type.GetCustomAttributes(typeof(ProgIdAttribute), false);
