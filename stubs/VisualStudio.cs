@@ -331,13 +331,14 @@ namespace ObroVik.StandIns
 
 		/// <summary>
 		/// The text of the first element of that name; with a configuration, the first in a
-		/// PropertyGroup whose Condition names it.
+		/// PropertyGroup whose Condition names it, alone or with a platform.
 		/// </summary>
 		internal string Value(string name, string configuration)
 		{
 			foreach (XmlElement element in Elements(name))
 			{
-				if (configuration == null || ((XmlElement)element.ParentNode).GetAttribute("Condition").Contains("'" + configuration + "'"))
+				string condition = ((XmlElement)element.ParentNode).GetAttribute("Condition");
+				if (configuration == null || condition.Contains("'" + configuration + "'") || condition.Contains("'" + configuration + "|"))
 					return element.InnerText;
 			}
 			return string.Empty;

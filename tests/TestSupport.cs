@@ -71,7 +71,7 @@ namespace ObroVik.Tests
 			File.WriteAllText(file,
 				"<Project xmlns=\"http://schemas.microsoft.com/developer/msbuild/2003\">\n" +
 				"  <PropertyGroup><AssemblyName>MyAddin</AssemblyName><RootNamespace>MyAddin</RootNamespace></PropertyGroup>\n" +
-				"  <PropertyGroup Condition=\" '$(Configuration)' == 'Debug' \"><OutputPath>.\\bin\\Debug\\</OutputPath></PropertyGroup>\n" +
+				"  <PropertyGroup Condition=\" '$(Configuration)|$(Platform)' == 'Debug|AnyCPU' \"><OutputPath>.\\bin\\Debug\\</OutputPath></PropertyGroup>\n" +
 				"  <ItemGroup><Reference Include=\"Microsoft.Office.Tools.Common.v9.0\" /></ItemGroup>\n" +
 				"  <ProjectExtensions><VisualStudio><FlavorProperties GUID=\"{BAA0C2D2-18E2-41B9-852F-F413020CAA33}\">\n" +
 				"    <ProjectProperties HostName=\"" + application + "\" OfficeVersion=\"12.0\" ApplicationType=\"" + application + "\" />\n" +
