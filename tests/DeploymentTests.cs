@@ -51,6 +51,7 @@ namespace MyAddin
 		public string Description { get { return ""Adds things to Outlook.""; } }
 		public int LoadBehavior { get { return 3; } }
 		public void UninstallControls() { Uninstalled++; }
+		[ComRegisterFunction] private static void Register(string key) { Microsoft.Win32.Registry.SetValue(key, ""Registered"", 1); }
 	}
 	[Guid(""5C3C1E8A-0B7B-4E1F-9A55-0D2F7E1B9A04"")]
 	public class NoProgIdModule : AddinModule { public override string GetProgID() { return """"; } }
@@ -169,6 +170,9 @@ namespace MyAddin
 			}
 			using (RegistryKey key = Registry.CurrentUser.OpenSubKey(@"Software\Classes\MyAddin.AddinModule\CLSID"))
 				Assert.Equal(Clsid, key.GetValue(""));
+			// The register function is declared on the module's base class.
+			using (RegistryKey key = Registry.CurrentUser.OpenSubKey(@"Software\Classes\CLSID\{5C3C1E8A-0B7B-4E1F-9A55-0D2F7E1B9A06}"))
+				Assert.Equal(1, key.GetValue("Registered"));
 
 			Assert.True(loader.ClickOnceRegisterForComInterop(false, "assembly", folder.File("myaddin.dll"), false, null));
 			Assert.False(Exists(@"Software\Classes\CLSID\" + Clsid));

@@ -638,6 +638,7 @@ namespace ObroVik.Deployment
         /// </summary>
         private void CallUserDefinedRegistrationMethod(Type type, bool bRegister)
         {
+            Type registeredType = type;
             bool handled = false;
             Type attributeType;
             if (bRegister)
@@ -702,14 +703,14 @@ namespace ObroVik.Deployment
                         {
                             // The string argument is rootKeyName + "CLSID\{GUID}", for example
                             // "HKEY_CURRENT_USER\Software\Classes\CLSID\{...}". The GUID and the
-                            // Type argument both belong to the level where the method was found,
-                            // which may be a base of the type passed in.
-                            Guid registeredTypeGuid = Marshal.GenerateGuidForType(type);
+                            // Type argument both belong to the type passed in, even when the
+                            // method was found on one of its bases.
+                            Guid registeredTypeGuid = Marshal.GenerateGuidForType(registeredType);
                             arguments[0] = string.Concat(rootKeyName, @"CLSID\{", registeredTypeGuid.ToString().ToUpper(CultureInfo.InvariantCulture), "}");
                         }
                         else
                         {
-                            arguments[0] = type;
+                            arguments[0] = registeredType;
                         }
 
                         method.Invoke(null, arguments);

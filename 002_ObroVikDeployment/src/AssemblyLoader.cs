@@ -52,10 +52,11 @@ namespace ObroVik.Deployment
 
         public static Assembly AssemblyResolveEventHandler(object sender, ResolveEventArgs args)
         {
-            // Any assembly the current domain cannot resolve is answered with this loader's own
-            // assembly, so the adapter type created in the child domain unwraps as the same type
-            // here.
-            return typeof(AssemblyLoader).Assembly;
+            // A request for this loader's own assembly is answered with it, so the adapter type
+            // created in the child domain unwraps as the same type here; others are left alone.
+            if (new AssemblyName(args.Name).Name == typeof(AssemblyLoader).Assembly.GetName().Name)
+                return typeof(AssemblyLoader).Assembly;
+            return null;
         }
     }
 }
