@@ -87,6 +87,7 @@ namespace ObroVik.Tests
 				Exception error = Assert.Throws<Exception>(() => AddItem(native, "OUTLOOKITEMEVENTSWIZ", "ItemEvents.h", dialogs));
 				Assert.Equal("Unsupported project type.", error.Message);
 			}
+			Assert.False(ide.SuppressUI);
 		}
 	}
 }

@@ -76,6 +76,8 @@ namespace ObroVik.Prism.VSTO.Wizard
 		public static extern IntPtr LoadIcon(IntPtr hInstance, IntPtr pName);
 		[DllImport("User32.dll", CharSet = CharSet.Auto, SetLastError = true)]
 		public static extern IntPtr LoadBitmap(IntPtr hInstance, IntPtr pName);
+		[DllImport("Gdi32.dll")]
+		public static extern bool DeleteObject(IntPtr hObject);
 		[DllImport("Shell32.dll", CharSet = CharSet.Auto)]
 		public static extern IntPtr ExtractIcon(IntPtr hInstance, [MarshalAs(UnmanagedType.LPWStr)]string strFileName, uint uiIconIndex);
 		#endregion
@@ -539,9 +541,8 @@ namespace ObroVik.Prism.VSTO.Wizard
 					{
 						if (System.IO.Path.IsPathRooted(userPath))
 						{
-							// Only the AssemblyName is known, so the extension is forced to .dll.
-							// The branch with an empty path below keeps the name without an
-							// extension.
+							// Only the AssemblyName is known, so the extension is forced to .dll,
+							// as in the branches below.
 							primaryOutput = System.IO.Path.Combine(userPath, System.IO.Path.GetFileNameWithoutExtension(outputFileName) + ".dll");
 						}
 						else
@@ -551,7 +552,7 @@ namespace ObroVik.Prism.VSTO.Wizard
 						}
 					}
 					else
-						primaryOutput = System.IO.Path.Combine(fullPath, outputFileName);
+						primaryOutput = System.IO.Path.Combine(fullPath, System.IO.Path.GetFileNameWithoutExtension(outputFileName) + ".dll");
 					break;
 				}
 				default:
@@ -1055,9 +1056,11 @@ namespace ObroVik.Prism.VSTO.Wizard
 					IntPtr resource = ADXVSTOPackage.LoadBitmap(this.hDllModule, new IntPtr(Convert.ToInt32(id)));
 					if (resource == System.IntPtr.Zero)
 						throw new System.ComponentModel.Win32Exception();
-					// FromHbitmap makes a managed copy of the bitmap. The GDI handle from
-					// LoadBitmap is not released here.
-					return System.Drawing.Image.FromHbitmap(resource);
+					// FromHbitmap makes a managed copy of the bitmap, so the GDI handle from
+					// LoadBitmap is released.
+					System.Drawing.Bitmap bitmap = System.Drawing.Image.FromHbitmap(resource);
+					ADXVSTOPackage.DeleteObject(resource);
+					return bitmap;
 				}
 			}
 			catch (Exception ex)

@@ -714,10 +714,10 @@ namespace ObroVik.Prism.VSTO.Wizard
                                                     "InfoPathApp");
 														}
 
-								// AddConnectionCode runs inside the part loop, so a template with
-								// several parts inserts the startup and shutdown code once per
-								// part.
-								AddConnectionCode(OBDELIXProjectLang.CSharp, category, tplClassName, 
+								// AddConnectionCode runs inside the part loop, so it is called at
+								// the last part only: the startup and shutdown code goes in once.
+								if (part == template1.Length - 1)
+									AddConnectionCode(OBDELIXProjectLang.CSharp, category, tplClassName, 
                                                             targetItemName);
 								break;
 							}
@@ -833,6 +833,7 @@ namespace ObroVik.Prism.VSTO.Wizard
 
 					sw.Close();
 					outputFile.Close();
+					NativeMethods.ReleaseComObject(templateGenerator);
 
 					return Path.Combine(destdir, newItemName);
 					
@@ -840,8 +841,8 @@ namespace ObroVik.Prism.VSTO.Wizard
 				} 
 				else
 				{
-					// The COM object is released here only on the path that writes nothing. The
-					// success path returns without releasing it.
+					// The COM object is released on both the path that writes nothing and the
+					// success path.
 					NativeMethods.ReleaseComObject(templateGenerator);
 				}
 
@@ -947,6 +948,7 @@ namespace ObroVik.Prism.VSTO.Wizard
 
 					sw.Close();
 					outputFile.Close();
+					NativeMethods.ReleaseComObject(templateGenerator);
 
 					return Path.Combine(destdir, newItemName);
 				} 

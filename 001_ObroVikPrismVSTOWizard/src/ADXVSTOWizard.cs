@@ -141,6 +141,11 @@ namespace ObroVik.Prism.VSTO.Wizard
 						if (retval == wizardResult.wizardResultSuccess) SaveSolution();
 						((_DTE)application).SuppressUI = oldValue;
 					}
+					else
+					{
+						MessageBox.Show("The project name '" + newItemName + "' is not valid. You can use letters and digits only.", "ObroVik 2008 for VSTO", MessageBoxButtons.OK, MessageBoxIcon.Error);
+						retval = wizardResult.wizardResultBackOut;
+					}
 				}
 			}
 			else if (string.Compare(wizardType, "{0F90E1D1-4999-11D1-B6D1-00A0C90F2744}", true) == 0)
@@ -228,7 +233,7 @@ namespace ObroVik.Prism.VSTO.Wizard
 
 					// Project kind GUIDs are compared in upper case because the IDE may return
 					// either case. If no project matched, tmpName is empty and the default case
-					// throws.
+					// sets SuppressUI back and throws.
 					switch (NativeMethods.ToUpperOBDELIXString(tmpName))
 					{
 						case "{FAE04EC0-301F-11D3-BF4B-00C04F79EFBC}":
@@ -241,6 +246,7 @@ namespace ObroVik.Prism.VSTO.Wizard
 							retval = AddItemToChromeProject(projectName, projectItems, newItemLocation, newItemName, productInstallDirectory, optReplaceParameter, customParams, sdkDir);
 							break;
 						default:
+							((_DTE)application).SuppressUI = oldValue;
 							throw new Exception("Unsupported project type.");
 					}
 					if (retval == wizardResult.wizardResultSuccess)
