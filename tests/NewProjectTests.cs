@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Windows.Forms;
+using System.Xml.Linq;
 using EnvDTE;
 using Microsoft.Win32;
 using ObroVik.Prism.VSTO.Wizard;
@@ -13,10 +14,10 @@ namespace ObroVik.Tests
 	public class NewProjectTests : StandInTest
 	{
 		/// <summary>Runs the .vsz wizard for a new project; the dialog is answered by finish.</summary>
-		private wizardResult NewProject(Dialogs dialogs)
+		private wizardResult NewProject(Dialogs dialogs, bool exclusive = true)
 		{
 			object[] context = { "{0F90E1D0-4999-11D1-B6D1-00A0C90F2744}", "MyAddin", folder.File("MyAddin"),
-				folder.File(@"vs\Common7\IDE\"), true, string.Empty, false, "3.5" };
+				folder.File(@"vs\Common7\IDE\"), exclusive, string.Empty, false, "3.5" };
 			object[] custom = { "WIZARD_NAME = ADXVSTOWIZ", string.Empty, "WIZARD_UI = TRUE", "WIZARD_INSTALL_PATH = " + folder.File("bin") };
 			wizardResult result = wizardResult.wizardResultFailure;
 			new ADXVSTOWizard().Execute(ide.Application, IntPtr.Zero, ref context, ref custom, ref result);
@@ -50,6 +51,7 @@ namespace ObroVik.Tests
 			Assert.Contains("namespace MyAddin;", File.ReadAllText(folder.File("MyAddin/ThisAddIn.pas")));
 			Assert.Contains("Application: Microsoft.Office.Interop.Outlook.Application;", File.ReadAllText(folder.File("MyAddin/ThisAddin.Designer.pas")));
 			Assert.Contains("hostitem:namespace=\"MyAddin\"", File.ReadAllText(folder.File("MyAddin/ThisAddin.Designer.xml")));
+			Assert.Equal("hostItem", XDocument.Load(folder.File("MyAddin/ThisAddin.Designer.xml")).Root.Name.LocalName);
 			string text = File.ReadAllText(project);
 			Assert.DoesNotContain("%", text);
 			Assert.Contains("<AssemblyName>MyAddin</AssemblyName>", text);
@@ -66,6 +68,19 @@ namespace ObroVik.Tests
 			Assert.Contains("\"Register\" = \"3:1\"", setup);
 			Assert.Equal("ThisAddIn.pas", ide.ActiveWindow.Caption);
 			Assert.DoesNotContain(ide.Windows, w => w.Object is dpplg80.IVsdFileSystemEditor);
+		}
+
+		[Fact]
+		public void AddsTheProjectToTheOpenSolution()
+		{
+			ide.Solution.SaveAs(folder.File("Existing.sln"));
+			using (Dialogs dialogs = new Dialogs(Finish("Outlook", "2003")))
+			{
+				Assert.Equal(wizardResult.wizardResultSuccess, NewProject(dialogs, exclusive: false));
+				Assert.True(dialogs.Seen.Count == 1, dialogs.All);
+			}
+			Assert.Contains("MyAddin.oxygene", File.ReadAllText(folder.File("Existing.sln")));
+			Assert.False(File.Exists(folder.File("MyAddin/MyAddin.sln")));
 		}
 
 		[Fact]

@@ -85,6 +85,7 @@ namespace ObroVik.Tests
 		public void Dispose()
 		{
 			Registry.ClassesRoot.DeleteSubKeyTree("Outlook.Application", false);
+			Registry.ClassesRoot.DeleteSubKeyTree("Excel.Application", false);
 			folder.Dispose();
 		}
 	}

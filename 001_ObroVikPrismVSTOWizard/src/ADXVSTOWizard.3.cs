@@ -653,8 +653,10 @@ namespace ObroVik.Prism.VSTO.Wizard
                                 }
                             }
 
-                            // strSolutionFile is set above only for an exclusive project.
-                            solutionObj.SaveAs(strSolutionFile);
+                            // strSolutionFile is set above only for an exclusive project; a project
+                            // added to the open solution is saved with it by SaveSolution.
+                            if (strSolutionFile != string.Empty)
+                                solutionObj.SaveAs(strSolutionFile);
                         }
                         catch (Exception exc)
                         {
@@ -915,7 +917,8 @@ namespace ObroVik.Prism.VSTO.Wizard
                             ProjectItems projectItems = null;
                             // A nested item named "ThisAddIn.h" is opened if one exists.
                             // Otherwise, a top-level item whose name without extension is
-                            // "ThisAddIn" is opened, for example "ThisAddIn.pas".
+                            // "ThisAddIn" is opened, for example "ThisAddIn.pas", nested items
+                            // or not.
                             createdItemName = "ThisAddIn";
                             for (int i = 1; i <= projectObj.ProjectItems.Count; i++)
                             {
@@ -934,7 +937,7 @@ namespace ObroVik.Prism.VSTO.Wizard
                                         }
                                     }
                                 }
-                                else
+                                if (editorWin == null)
                                 {
                                     if (NativeMethods.CompareOBDELIXStrings(Path.GetFileNameWithoutExtension(projectObj.ProjectItems.Item(i).Name), createdItemName))
                                     {

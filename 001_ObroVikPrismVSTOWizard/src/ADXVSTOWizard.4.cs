@@ -10,14 +10,13 @@ namespace ObroVik.Prism.VSTO.Wizard
     {
         private string GetThisAddInXML(TargetApplications appType, string officeVersion)
         {
-            // The result starts with the three chars U+00EF, U+00BB and U+00BF, one per byte of
-            // the UTF-8 byte order mark. They are chars, not bytes, so what lands on disk depends
-            // on the encoding used when the string is written.
-            string thisAddInXML = char.ConvertFromUtf32(0xEF) + char.ConvertFromUtf32(0xBB) + char.ConvertFromUtf32(0xBF);
+            // The result starts with the byte order mark U+FEFF, which the UTF-8 writer puts on
+            // disk as the bytes EF BB BF.
+            string thisAddInXML = char.ConvertFromUtf32(0xFEFF);
 
             // Every case starts with the same hostItem header, and the host application only
             // changes the interop type named on the Application hostObject. An appType outside the
-            // seven cases matches nothing, and the method then returns only the three BOM chars.
+            // seven cases matches nothing, and the method then returns only the BOM.
             switch (appType)
             {
                 case TargetApplications.ohaExcel:

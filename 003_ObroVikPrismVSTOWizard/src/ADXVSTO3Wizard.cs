@@ -910,9 +910,10 @@ namespace ObroVik.Prism.VSTO.Wizard
                                                 string emptyProjTemplate = Path.GetFullPath(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Templates), "Empty Project.oxygene"));
                                                 if (!Directory.Exists(Environment.GetFolderPath(Environment.SpecialFolder.Templates)))
                                                     Directory.CreateDirectory(Environment.GetFolderPath(Environment.SpecialFolder.Templates));
-                                                // InfoPath and Visio get a project file without
-                                                // ribbon entries, matching the files written above.
-                                                if (selectedApp == TargetApplications.ohaInfoPath || selectedApp == TargetApplications.ohaVisio)
+                                                // InfoPath, Visio and Office versions other than 12
+                                                // get a project file without ribbon entries,
+                                                // matching the files written above.
+                                                if (selectedApp == TargetApplications.ohaInfoPath || selectedApp == TargetApplications.ohaVisio || !officeVersion.Equals("12"))
                                                     oString = this.GetChromeTemplate(false, officeVersion);
                                                 else
                                                     oString = this.GetChromeTemplate(true, officeVersion);
@@ -1047,7 +1048,10 @@ namespace ObroVik.Prism.VSTO.Wizard
                                         }
                                         break;
                                 }
-                                currSolution.SaveAs(solutionPath);
+                                // solutionPath is empty for a project added to the open solution,
+                                // which the IDE keeps and saves.
+                                if (solutionPath != string.Empty)
+                                    currSolution.SaveAs(solutionPath);
                                 // After saving, both paths point to the solution file and no
                                 // longer to the project file.
                                 targetSolutionPath = targetProjectPath = solutionPath;
@@ -1079,9 +1083,10 @@ namespace ObroVik.Prism.VSTO.Wizard
                                 EnvDTE.ProjectItems itemCollection = null;
                                 string prefix = "ThisAddIn";
                                 // Opens the ThisAddIn code. It looks for a nested item named
-                                // "ThisAddIn.h", or a top-level item whose name without extension
-                                // is "ThisAddIn". The outer loop keeps going after a nested match,
-                                // because the break only leaves the inner loop.
+                                // "ThisAddIn.h", else for a top-level item whose name without
+                                // extension is "ThisAddIn", nested items or not. The outer loop
+                                // keeps going after a nested match, because the break only leaves
+                                // the inner loop.
                                 for (int j = 1; j <= prj.ProjectItems.Count; j++)
                                 {
                                     prjItem = prj.ProjectItems.Item(j);
@@ -1099,7 +1104,7 @@ namespace ObroVik.Prism.VSTO.Wizard
                                             }
                                         }
                                     }
-                                    else
+                                    if (win == null)
                                     {
                                         if (NativeMethods.CompareOBDELIXStrings(Path.GetFileNameWithoutExtension(prj.ProjectItems.Item(j).Name), prefix))
                                         {
@@ -1132,9 +1137,9 @@ namespace ObroVik.Prism.VSTO.Wizard
         }
         private string GetThisAddInXML(TargetApplications appType, string officeVersion)
         {
-            // The text starts with three characters whose code points are 239, 187 and 191. These
-            // are the byte values of a UTF-8 byte order mark.
-            string result = char.ConvertFromUtf32(239) + char.ConvertFromUtf32(187) + char.ConvertFromUtf32(191);
+            // The text starts with the byte order mark, which the UTF-8 writer puts on disk as the
+            // bytes 239, 187 and 191.
+            string result = char.ConvertFromUtf32(0xFEFF);
             switch (appType)
             {
                 case TargetApplications.ohaExcel:
